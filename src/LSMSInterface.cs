@@ -27,7 +27,7 @@ namespace LSMSInterface
                 IPAddress iip = IPAddress.Parse(ServerIP);
                 IPEndPoint ip_end_point = new IPEndPoint(iip, ServerPort);
                 clientSocket.Connect(ip_end_point);
-                // The result depends on IsConnect, which returns true whenever it is reached.
+                // The result is IsConnect's: the socket's own connection state.
                 return IsConnect(ref ErrMsg);
             }
             catch (Exception ex)
@@ -59,7 +59,7 @@ namespace LSMSInterface
         {
             try
             {
-                return true;
+                return clientSocket.Connected;
             }
             catch (Exception ex)
             {

@@ -35,10 +35,12 @@ namespace LSMSInterface.Tests
     public class LSMSApiTests : IClassFixture<StubFixture>
     {
         private readonly LSMSApi api;
+        private readonly int port;
 
         public LSMSApiTests(StubFixture fixture)
         {
             api = fixture.Api;
+            port = fixture.Port;
         }
 
         private static JToken Data(string reply)
@@ -54,6 +56,24 @@ namespace LSMSInterface.Tests
         private static int Count(string reply)
         {
             return (int)JObject.Parse(reply)["Count"];
+        }
+
+        [Fact]
+        public void ConnectsAndDisconnects()
+        {
+            LSMSApi client = new LSMSApi();
+            string ErrMsg = "";
+            Assert.False(client.IsConnect(ref ErrMsg));
+            Assert.True(client.Connect("127.0.0.1", port, ref ErrMsg));
+            Assert.True(client.IsConnect(ref ErrMsg));
+            Assert.True(client.DisConnect(ref ErrMsg));
+            Assert.False(client.IsConnect(ref ErrMsg));
+
+            TcpListener closed = new TcpListener(IPAddress.Loopback, 0);
+            closed.Start();
+            int free = ((IPEndPoint)closed.LocalEndpoint).Port;
+            closed.Stop();
+            Assert.False(client.Connect("127.0.0.1", free, ref ErrMsg));
         }
 
         [Fact]

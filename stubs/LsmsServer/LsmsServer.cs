@@ -102,7 +102,7 @@ namespace Stubs
         /// <summary>
         /// Answers one request frame, given without its "\r\n", with one reply frame.
         /// </summary>
-        public string Handle(string frame)
+        private string Handle(string frame)
         {
             JObject reply;
             try

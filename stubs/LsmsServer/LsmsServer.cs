@@ -348,11 +348,19 @@ namespace Stubs
             return package;
         }
 
+        /// <summary>
+        /// The number of the package that holds the SNR, or null. An SNR is in one package at most.
+        /// </summary>
+        private string Holder(string snr)
+        {
+            return Packages.Keys.FirstOrDefault(p => Packages[p].Snrs.Contains(snr));
+        }
+
         private int Book(JObject request)
         {
             Package package = Target(request);
             string snr = Field(request, "SNR");
-            string holder = Packages.Keys.FirstOrDefault(p => Packages[p].Snrs.Contains(snr));
+            string holder = Holder(snr);
             if (holder != null)
             {
                 throw new Refusal("SNR " + snr + " is in package " + holder + " already");
@@ -377,8 +385,12 @@ namespace Stubs
         {
             Package package = Target(request);
             string snr = Field(request, "SNR");
-            Package holder = Packages.Values.FirstOrDefault(p => p != package && p.Snrs.Contains(snr)) ?? throw new Refusal("SNR " + snr + " is in no other package");
-            holder.Snrs.Remove(snr);
+            string holder = Holder(snr);
+            if (holder == null || Packages[holder] == package)
+            {
+                throw new Refusal("SNR " + snr + " is in no other package");
+            }
+            Packages[holder].Snrs.Remove(snr);
             package.Snrs.Add(snr);
             return package.Snrs.Count;
         }

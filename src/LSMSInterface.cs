@@ -18,12 +18,12 @@ namespace LSMSInterface
         {
             try
             {
-                // A new socket is created on every call. Any earlier socket is left as it was and
-                // is no longer referenced here.
+                // A new socket is created on every call. Any earlier socket is closed first.
+                clientSocket?.Close();
                 clientSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
                 // IPAddress.Parse accepts only numeric addresses, so host names fail. The socket
                 // is IPv4 only, so an IPv6 literal fails at Connect. In both cases the exception
-                // is caught and false is returned.
+                // is caught, the socket closed, and false is returned with the reason in ErrMsg.
                 IPAddress iip = IPAddress.Parse(ServerIP);
                 IPEndPoint ip_end_point = new IPEndPoint(iip, ServerPort);
                 clientSocket.Connect(ip_end_point);
@@ -32,6 +32,8 @@ namespace LSMSInterface
             }
             catch (Exception ex)
             {
+                clientSocket?.Close();
+                ErrMsg = ex.Message;
                 return false;
             }
         }
@@ -872,10 +874,18 @@ namespace LSMSInterface
             {
                 string recv_str = "";
 
-                // Replies are read in 1024-byte chunks and decoded chunk by chunk. A multi-byte
-                // UTF-8 character split across two reads is not rejoined.
+                // Replies are read in 1024-byte chunks. One decoder reads them all, so a multi-byte
+                // UTF-8 character split across two reads is rejoined.
                 byte[] buf = new byte[1024];
+                Decoder decoder = System.Text.Encoding.UTF8.GetDecoder();
+                char[] chars = new char[System.Text.Encoding.UTF8.GetMaxCharCount(buf.Length)];
                 byte[] inputBuffer = System.Text.Encoding.UTF8.GetBytes(Cmd);
+                // What is already waiting came after an earlier command gave up: it is no answer
+                // to this one.
+                while (clientSocket.Available > 0)
+                {
+                    clientSocket.Receive(buf);
+                }
                 clientSocket.Send(inputBuffer);
                 // The 2000 ms receive timeout is set after the send, so it applies to every
                 // Receive in the loop below.
@@ -889,15 +899,16 @@ namespace LSMSInterface
                     int received = 0;
                     try
                     {
-                        // A timeout or socket error is caught here and leaves received at 0. That
-                        // pass then adds nothing to recv_str and the loop goes on.
+                        // A timeout is caught here and leaves received at 0. That pass then adds
+                        // nothing to recv_str and the loop goes on. Any other socket error goes to
+                        // the caller.
                         received = clientSocket.Receive(buf);
                     }
-                    catch (Exception ex)
+                    catch (SocketException ex) when (ex.SocketErrorCode == SocketError.TimedOut)
                     {
                         string str = ex.Message;
                     }
-                    recv_str += System.Text.Encoding.UTF8.GetString(buf, 0, received);
+                    recv_str += new string(chars, 0, decoder.GetChars(buf, 0, received, chars, 0));
                     if (recv_str.Contains("\r\n"))
                     {
                         return recv_str;
@@ -918,7 +929,7 @@ namespace LSMSInterface
                 }
                 return recv_str;
             }
-            catch (Exception ex)
+            catch (Exception ex) when (!(ex is SocketException socket) || socket.SocketErrorCode == SocketError.TimedOut)
             {
                 return "服务器反馈超时;\r\n";
             }
@@ -948,7 +959,13 @@ namespace LSMSInterface
                 string recv_str = "";
 
                 byte[] buf = new byte[1024];
+                Decoder decoder = System.Text.Encoding.UTF8.GetDecoder();
+                char[] chars = new char[System.Text.Encoding.UTF8.GetMaxCharCount(buf.Length)];
                 byte[] inputBuffer = System.Text.Encoding.UTF8.GetBytes(Cmd);
+                while (clientSocket.Available > 0)
+                {
+                    clientSocket.Receive(buf);
+                }
                 clientSocket.Send(inputBuffer);
                 // Same framing as SendSocketMessage, but with a much longer wait. It allows up to
                 // 601 passes, each of up to 2000 ms plus 100 ms, before it gives up.
@@ -961,14 +978,14 @@ namespace LSMSInterface
                     {
                         received = clientSocket.Receive(buf);
                     }
-                    catch (Exception)
+                    catch (SocketException ex) when (ex.SocketErrorCode == SocketError.TimedOut)
                     {
                         // On a timeout the receive is tried once more. If that second attempt also
-                        // throws, control leaves the loop for the outer catch, which returns the
-                        // timeout text.
+                        // times out, control leaves the loop for the outer catch, which returns the
+                        // timeout text. Any other socket error goes to the caller.
                         received = clientSocket.Receive(buf);
                     }
-                    recv_str += System.Text.Encoding.UTF8.GetString(buf, 0, received);
+                    recv_str += new string(chars, 0, decoder.GetChars(buf, 0, received, chars, 0));
                     if (recv_str.Contains("\r\n"))
                     {
                         return recv_str;
@@ -982,7 +999,7 @@ namespace LSMSInterface
                 }
                 return recv_str;
             }
-            catch (Exception ex)
+            catch (Exception ex) when (!(ex is SocketException socket) || socket.SocketErrorCode == SocketError.TimedOut)
             {
                 return "服务器反馈超时;\r\n";
             }
@@ -1028,9 +1045,9 @@ namespace LSMSInterface
             string Cmd = Cmd_STX + ";" + Code + ";";
             foreach (var pairs in Parameters)
             {
-                // Keys and values are inserted verbatim, with no escaping. A value that holds a
-                // double quote or ';' changes the frame the server receives.
-                Cmd += "\"" + pairs.Key + "\":\"" + pairs.Value + "\""+",";
+                // Keys and values are written as JSON strings (see Quote), so a value that holds a
+                // double quote or ';' stays inside its own field.
+                Cmd += Quote(pairs.Key) + ":" + Quote(pairs.Value) + ",";
             }
             // This drops the trailing comma. Every LSMSApi caller puts "Code" in Parameters first,
             // so there is always one comma to remove. For GetAllLine the result is:
@@ -1047,12 +1064,20 @@ namespace LSMSInterface
             string Cmd = "";
             foreach (var pairs in Parameters)
             {
-                Cmd += "\"" + pairs.Key + "\":\"" + pairs.Value + "\"" + ",";
+                Cmd += Quote(pairs.Key) + ":" + Quote(pairs.Value) + ",";
             }
             // Parameters must hold at least one entry. When it is empty, Cmd.Length - 1 is -1 and
             // Substring throws ArgumentOutOfRangeException.
             Cmd = "{" + Cmd.Substring(0, Cmd.Length - 1) + "}" + Cmd_End;
             return Cmd;
+        }
+        /// <summary>
+        /// The text as a JSON string: quotes, backslashes and control characters escaped, and ';'
+        /// written as \u003b, since the frame's fields are split on it. A null value gives "".
+        /// </summary>
+        private static string Quote(object Text)
+        {
+            return JsonConvert.ToString(Convert.ToString(Text)).Replace(";", "\\u003b");
         }
     }
     

@@ -133,7 +133,8 @@ namespace Stubs
             {
                 reply = Failed("unreadable frame");
             }
-            return JsonConvert.SerializeObject(reply, Escaping) + ";\r\n";
+            // ';' can stand only inside a JSON string, where \u003b reads the same; the client splits on ';'.
+            return JsonConvert.SerializeObject(reply, Escaping).Replace(";", "\\u003b") + ";\r\n";
         }
 
         private JObject Answer(string code, JObject request)

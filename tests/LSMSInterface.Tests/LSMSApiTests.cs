@@ -3,6 +3,9 @@ using System.Diagnostics;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
 using LSMSInterface;
 using Newtonsoft.Json.Linq;
 using Stubs;
@@ -163,23 +166,36 @@ namespace LSMSInterface.Tests
         public void SendsFreeFormRows()
         {
             string ErrMsg;
-            string[,] info = { { "Name", "张三" }, { "Phone", "13800000000" } };
-            JObject sent = new JObject() { { "Name", "张三" }, { "Phone", "13800000000" } };
+            string[,] info = { { "Name", "张三" }, { "Phone", "13800000000" }, { "Note", "12\" panel; grade A" } };
+            JObject sent = new JObject() { { "Name", "张三" }, { "Phone", "13800000000" }, { "Note", "12\" panel; grade A" } };
             Assert.True(JToken.DeepEquals(sent, Data(api.Test(info, out ErrMsg))));
             Assert.True(JToken.DeepEquals(sent, Data(api.Phonenumber(info, out ErrMsg).Split(';')[0])));
         }
 
         [Fact]
-        public void GivesUpOnAServerThatNeverAnswers()
+        public void GivesUpOnAServerThatAnswersTooLate()
         {
             TcpListener silent = new TcpListener(IPAddress.Loopback, 0);
             silent.Start();
             LSMSApi client = new LSMSApi();
             string ErrMsg = "";
             client.Connect("127.0.0.1", ((IPEndPoint)silent.LocalEndpoint).Port, ref ErrMsg);
+            Socket server = silent.AcceptSocket();
             Stopwatch watch = Stopwatch.StartNew();
             Assert.Throws<Exception>(() => client.GetAllStationByCurrentLine("L1", out ErrMsg));
             Assert.True(watch.Elapsed.TotalSeconds > 12);
+
+            // The answer to the request given up on comes late; the next request gets its own.
+            server.Receive(new byte[1024]);
+            server.Send(Encoding.UTF8.GetBytes("{\"ErrMsg\":\"late\"};\r\n"));
+            Thread.Sleep(200);
+            Task.Run(() =>
+            {
+                server.Receive(new byte[1024]);
+                server.Send(Encoding.UTF8.GetBytes("{\"ErrMsg\":\"\",\"Data\":[]};\r\n"));
+            });
+            Assert.Equal("{\"ErrMsg\":\"\",\"Data\":[]}", client.GetAllStationByCurrentLine("L2", out ErrMsg));
+            Assert.Equal("", ErrMsg);
             silent.Stop();
         }
     }

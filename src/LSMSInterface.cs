@@ -906,7 +906,6 @@ namespace LSMSInterface
                     }
                     catch (SocketException ex) when (ex.SocketErrorCode == SocketError.TimedOut)
                     {
-                        string str = ex.Message;
                     }
                     recv_str += new string(chars, 0, decoder.GetChars(buf, 0, received, chars, 0));
                     if (recv_str.Contains("\r\n"))

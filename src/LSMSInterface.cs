@@ -49,7 +49,7 @@ namespace LSMSInterface
                 clientSocket.Disconnect(true);
                 return true;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return false;
             }
@@ -63,7 +63,7 @@ namespace LSMSInterface
             {
                 return clientSocket.Connected;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return false;
             }

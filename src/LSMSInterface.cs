@@ -1042,11 +1042,11 @@ namespace LSMSInterface
             // The frame is "02h;<Code>;" followed by "key":"value" pairs joined by commas, then
             // ";\r\n". "02h" is sent as three literal characters, not as the byte 0x02.
             string Cmd = Cmd_STX + ";" + Code + ";";
-            foreach (var pairs in Parameters)
+            foreach (var pair in Parameters)
             {
                 // Keys and values are written as JSON strings (see Quote), so a value that holds a
                 // double quote or ';' stays inside its own field.
-                Cmd += Quote(pairs.Key) + ":" + Quote(pairs.Value) + ",";
+                Cmd += Quote(pair.Key) + ":" + Quote(pair.Value) + ",";
             }
             // This drops the trailing comma. Every LSMSApi caller puts "Code" in Parameters first,
             // so there is always one comma to remove. For GetAllLine the result is:
@@ -1061,9 +1061,9 @@ namespace LSMSInterface
         public static string BuildCmds(string Code, Dictionary<string, object> Parameters)
         {
             string Cmd = "";
-            foreach (var pairs in Parameters)
+            foreach (var pair in Parameters)
             {
-                Cmd += Quote(pairs.Key) + ":" + Quote(pairs.Value) + ",";
+                Cmd += Quote(pair.Key) + ":" + Quote(pair.Value) + ",";
             }
             // Parameters must hold at least one entry. When it is empty, Cmd.Length - 1 is -1 and
             // Substring throws ArgumentOutOfRangeException.
